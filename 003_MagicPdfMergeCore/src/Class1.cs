@@ -1,0 +1,5 @@
+namespace MagicPdfMerge.Core;
+
+public class Class1
+{
+}
