@@ -14,4 +14,5 @@ public enum CertificateCheck
     BadSignature,
     WrongProduct,
     WrongMachine,
+    Expired,
 }

@@ -15,4 +15,12 @@ namespace MagicPdfMerge.Licensing
     public sealed partial class LicensingJsonContext : JsonSerializerContext
     {
     }
+
+    /// <summary>The same camelCase names, indented for the offline files a person may open.</summary>
+    [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, WriteIndented = true)]
+    [JsonSerializable(typeof(OfflineActivationRequest))]
+    [JsonSerializable(typeof(OfflineActivationResponse))]
+    public sealed partial class LicensingJsonIndentedContext : JsonSerializerContext
+    {
+    }
 }
