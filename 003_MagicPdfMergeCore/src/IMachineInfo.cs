@@ -5,9 +5,9 @@ namespace MagicPdfMerge.Core;
 /// </summary>
 public interface IMachineInfo
 {
-    (string ComputerName, string RegistryMachineGuid, string HardwareUUID) ReadRaw();
+    (string? OsInstallId, string? ComputerName, string? DiskSerial) ReadRaw();
     /// <summary>
-    /// Also returned as the first element of the ReadRaw tuple.
+    /// Also read, as the second element, by ReadRaw.
     /// </summary>
     string ComputerName { get; }
 }

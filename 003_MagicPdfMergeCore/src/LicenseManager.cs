@@ -13,7 +13,7 @@ namespace MagicPdfMerge.Core;
 ///
 ///  • Network calls degrade instead of throwing. A dead network looks exactly like a sleeping
 ///    server, and a blocked or exception-throwing call would disable the app out of the box.
-///  • No verified certificate means <see cref="LicenseState.Trial"/>.
+///  • No verified certificate means <see cref="LicenseState.Demo"/>.
 /// </summary>
 public sealed class LicenseManager
 {
@@ -49,7 +49,7 @@ public sealed class LicenseManager
 
     // ---- state the UI reads ----
 
-    public LicenseState State { get; private set; } = LicenseState.Trial;
+    public LicenseState State { get; private set; } = LicenseState.Demo;
 
     /// <summary>The verified certificate while one verifies, otherwise null.</summary>
     public CertificateData? Details { get; private set; }
@@ -151,7 +151,7 @@ public sealed class LicenseManager
             _file.Certificate = null;
             _file.LastCheck = null;
         }
-        else if (status == a.z.켅컯() && VerifyCertificate(response.Certificate, out _) == CertificateCheck.Ok)
+        else if (status == a.z.켅컯() && VerifyCertificate(response.Certificate, out _) == CertificateCheck.Valid)
         {
             _file.Certificate = response.Certificate;
             _file.LastCheck = DateTimeOffset.UtcNow;
@@ -227,9 +227,9 @@ public sealed class LicenseManager
     private LicenseResult StoreCertificate(string? key, string certificate)
     {
         var check = VerifyCertificate(certificate, out var data);
-        if (check != CertificateCheck.Ok || data is null)
+        if (check != CertificateCheck.Valid || data is null)
         {
-            return new(false, check == CertificateCheck.DeviceMismatch ? Text.T(a.z.컑(), a.z.켃()) :
+            return new(false, check == CertificateCheck.WrongMachine ? Text.T(a.z.컑(), a.z.켃()) :
                 check == CertificateCheck.Expired ? Text.T(a.z.캶(), a.z.컷()) :
                 Text.T(a.z.컰(), a.z.컄()));
         }
@@ -298,11 +298,11 @@ public sealed class LicenseManager
     private void Refresh()
     {
         var check = VerifyCertificate(_file.Certificate, out var data);
-        Details = check == CertificateCheck.Ok ? data : null;
+        Details = check == CertificateCheck.Valid ? data : null;
         // A certificate that verifies but whose coverage ends before this build's ReleaseDate
         // gives UpdatesExpired rather than Trial. Only a missing or failing certificate means
         // Trial.
-        State = Details is null ? LicenseState.Trial : ActivationCertificate.CoversRelease(Details, LicenseConfig.ReleaseDate) ? LicenseState.Activated : LicenseState.UpdatesExpired;
+        State = Details is null ? LicenseState.Demo : ActivationCertificate.CoversRelease(Details, LicenseConfig.ReleaseDate) ? LicenseState.Activated : LicenseState.UpdatesExpired;
         Changed?.Invoke();
     }
 

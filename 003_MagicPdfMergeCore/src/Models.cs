@@ -188,11 +188,11 @@ public sealed class JobFile
         }
 
         // Encryption that is not password-based is never opened with the candidate passwords. The
-        // filter decides between Certificate and Usage, and the file is marked Unsupported.
+        // filter decides between Certificate and Other, and the file is marked Unsupported.
         if (encryption is { IsPasswordSecurity: false })
         {
             Protection = new ProtectionInfo(
-                encryption.Filter == a.z.캣() ? ProtectionKind.Certificate : ProtectionKind.Usage,
+                encryption.Filter == a.z.캣() ? ProtectionKind.Certificate : ProtectionKind.Other,
                 encryption.Algorithm, encryption.P);
             Status = FileStatus.Unsupported;
             Error = Text.T(a.z.컪(), a.z.캻());
@@ -218,7 +218,7 @@ public sealed class JobFile
                 Protection = encryption is null
                     ? ProtectionInfo.None
                     : new ProtectionInfo(
-                        opened.PasswordUsed is null ? ProtectionKind.Owner : ProtectionKind.OpenPassword,
+                        opened.PasswordUsed is null ? ProtectionKind.Restrictions : ProtectionKind.OpenPassword,
                         encryption.Algorithm, encryption.P);
                 // A document that opens but has zero pages is treated as unreadable.
                 if (Facts.Pages == 0)

@@ -12,6 +12,15 @@ public sealed class OutputNamer
     /// <summary>파일명 패턴에서 치환되는 토큰.</summary>
     public static readonly string[] Tokens = { Token.FileName, Token.Sequence, Token.From, Token.To, Token.Label };
 
+    public static class Token
+    {
+        public const string FileName = "{name}";
+        public const string Sequence = "{n}";
+        public const string From = "{from}";
+        public const string To = "{to}";
+        public const string Label = "{label}";
+    }
+
     /// <summary>치환 토큰을 모두 지운 뒤 파일명으로 쓸 수 있는지.</summary>
     public static bool IsValidPattern(string pattern)
     {

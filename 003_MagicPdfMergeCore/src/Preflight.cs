@@ -38,8 +38,8 @@ public static class Preflight
                         Text.F(L.PreflightNeedsPassword, file.Name), file.Id));
                     break;
 
-                // Encrypted is Red, while NeedsPassword above is only Amber.
-                case FileStatus.Encrypted:
+                // Unsupported is Red, while NeedsPassword above is only Amber.
+                case FileStatus.Unsupported:
                 case FileStatus.Unreadable:
                     checks.Add(new CheckItem(CheckLevel.Problem, CheckKind.Unreadable,
                         Text.F(L.PreflightUnreadable, file.Name, file.Error).Trim(), file.Id));

@@ -72,7 +72,10 @@ public sealed class ProfileStore
 
 public static class Text
 {
+    public const string None = "";
     public static Func<string, string>? Resolver { get; set; }
+    public static string T((string Key, string English) text) => T(text.Key, text.English);
+    public static string F((string Key, string English) text, params object?[] args) => F(text.Key, text.English, args!);
     /// <summary>
     /// A missing or empty translation yields the English text.
     /// </summary>

@@ -18,7 +18,7 @@ public sealed class SplitMergeEngine {
         if (errors.Count > 0) throw new InvalidOperationException(string.Join(" / ", errors));
 
         var folder = settings.Output.Folder;
-        if (string.IsNullOrWhiteSpace(folder)) throw new InvalidOperationException(Text.T("Pick an output folder.", "Wybierz folder wynikowy."));
+        if (string.IsNullOrWhiteSpace(folder)) throw new InvalidOperationException(Text.T("Wybierz folder wynikowy.", "Pick an output folder."));
         // A relative folder is resolved against the current directory once, before any work
         // starts.
         folder = Path.GetFullPath(folder);
@@ -43,7 +43,7 @@ public sealed class SplitMergeEngine {
         // The log sits in the output folder - but only if something triggered it.
         string? logPath = null;
         // A log is written only when its trigger is enabled and at least one entry exists.
-        if (settings.Output.Log != LogTrigger.Never && log.Count > 0) {
+        if (settings.Output.Log != LogFormat.None && log.Count > 0) {
             try { logPath = JobLogWriter.Write(folder, log, settings.Output.Log, started,
                                                settings.Mode == JobMode.Merge ? "merge" : "split"); }
             catch (Exception) { /* a missing report never fails the job */ }
@@ -54,9 +54,9 @@ public sealed class SplitMergeEngine {
 
     /// <summary>What went wrong before we even opened the file, or null if nothing's wrong.</summary>
     private static string? Blocked(JobFile file) => file.Status switch {
-        FileStatus.NeedsPassword => Text.T("Locked - no password", "Zablokowany - brak hasła"),
-        FileStatus.Unsupported => file.Error ?? Text.T("Not supported", "Niewspierany"),
-        FileStatus.Unreadable => file.Error ?? Text.T("Unreadable", "Nieczytelny"),
+        FileStatus.NeedsPassword => Text.T("Zablokowany - brak hasła", "Locked - no password"),
+        FileStatus.Unsupported => file.Error ?? Text.T("Niewspierany", "Not supported"),
+        FileStatus.Unreadable => file.Error ?? Text.T("Nieczytelny", "Unreadable"),
         _ => null,
     };
 
@@ -70,8 +70,8 @@ public sealed class SplitMergeEngine {
         // Disposed here because the caller's using never receives a failed result.
         result.Dispose();
         throw new InvalidOperationException(result.Outcome == OpenOutcome.NeedsPassword
-            ? Text.T("The file is locked and the password didn't open it.", "Plik jest zablokowany i nie pasuje mu ta sama hasło.")
-            : result.Error ?? Text.T("The file can't be read.", "Nie da się odczytać pliku."));
+            ? Text.T("Plik jest zablokowany i nie pasuje mu ta sama hasło.", "The file is locked and the password didn't open it.")
+            : result.Error ?? Text.T("Nie da się odczytać pliku.", "The file can't be read."));
     }
 
     // ---- Split -----------------------------------------------------------------------------------
@@ -85,8 +85,8 @@ public sealed class SplitMergeEngine {
             ct.ThrowIfCancellationRequested();
 
             // Pictures cannot be split and are logged as skipped.
-            var blocked = file.IsImage ? Text.T("images don't have pages to split", "obrazy nie mają stron do podzielenia") : Blocked(file);
-            if (blocked is not null) { log.Add(LogFile(file, "skipped", blocked)); continue; }
+            var blocked = file.IsImage ? Text.T("obrazy nie mają stron do podzielenia", "images don't have pages to split") : Blocked(file);
+            if (blocked is not null) { log.Add(LogFile(file, L.EntrySkipped(), blocked)); continue; }
 
             file.Status = FileStatus.Running;
             // Reset so a rerun doesn't add to the count from a previous job.
@@ -99,10 +99,10 @@ public sealed class SplitMergeEngine {
 
                 var pages = PartsFor(file, source, settings.Split, ct);
                 // No parts at all is reported as a failure of this file, not as a silent skip.
-                if (pages.Count == 0) throw new InvalidOperationException(Text.T("the split found nothing to write", "podział nie znalazł nic do zapisania"));
+                if (pages.Count == 0) throw new InvalidOperationException(Text.T("podział nie znalazł nic do zapisania", "the split found nothing to write"));
 
                 var bookmarks = settings.Output.KeepBookmarks ? PdfOutlineReader.Read(source) : new List<Bookmark>();
-                var inFolder = settings.Split.FolderPerFile ? Path.Combine(root, OutputNamer.Sanitize(file.BaseName)) : root;
+                var inFolder = settings.Split.FolderPerFile ? Path.Combine(root, OutputNamer.Sanitize(file.BaseName, "output")) : root;
 
                 for (var i = 0; i < pages.Count; i++) {
                     ct.ThrowIfCancellationRequested();
@@ -124,7 +124,7 @@ public sealed class SplitMergeEngine {
 
                     var parts = part.Source.Select(p => new PageRef(file, source, p)).ToList();
                     var (verified, size) = Write(parts, keep, source, settings, activated, path, ct);
-                    log.Add(new JobLogEntry(file.Path, path, parts.Count, Describe(part.Source), size, "written", verified, null));
+                    log.Add(new JobLogEntry(file.Path, path, parts.Count, Describe(part.Source), size, L.EntryOk(), verified, null));
                     file.OutputCount++;
                 }
 
@@ -138,7 +138,7 @@ public sealed class SplitMergeEngine {
                 // InvalidOperationException carries a user-facing reason raised in this class.
                 // Anything else is described by PdfOpener.
                 file.Error = ex is InvalidOperationException ? ex.Message : PdfOpener.Describe(ex);
-                log.Add(LogFile(file, "failed", file.Error));
+                log.Add(LogFile(file, L.EntryFailed(), file.Error));
             }
 
             // Reports this file as finished, whether it succeeded or failed.
@@ -197,7 +197,7 @@ public sealed class SplitMergeEngine {
         var starts = PdfOutlineReader.Read(document).Where(b => b.Level == 0)
                                                     .GroupBy(b => b.Page)
                                                     .ToDictionary(g => g.Key, g => g.First().Title);
-        if (starts.Count == 0) throw new InvalidOperationException(Text.T("this file has no bookmarks to cut at", "ten plik nie ma zakładek, po których dałoby się ciąć"));
+        if (starts.Count == 0) throw new InvalidOperationException(Text.T("ten plik nie ma zakładek, po których dałoby się ciąć", "this file has no bookmarks to cut at"));
         return Cut(all, starts);
     }
 
@@ -214,7 +214,7 @@ public sealed class SplitMergeEngine {
                 if (document.GetPage(i + 1).Text.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase)) starts[i] = Text.None;
             }
         }
-        if (starts.Count == 0) throw new InvalidOperationException(Text.T("the text wasn't found anywhere", "nie znalazłem tego tekstu nigdzie"));
+        if (starts.Count == 0) throw new InvalidOperationException(Text.T("nie znalazłem tego tekstu nigdzie", "the text wasn't found anywhere"));
         return Cut(Enumerable.Range(0, total).ToList(), starts);
     }
 
@@ -261,7 +261,7 @@ public sealed class SplitMergeEngine {
                 ct.ThrowIfCancellationRequested();
 
                 var blocked = Blocked(file);
-                if (blocked is not null) { log.Add(LogFile(file, "skipped", blocked)); continue; }
+                if (blocked is not null) { log.Add(LogFile(file, L.EntrySkipped(), blocked)); continue; }
 
                 file.Status = FileStatus.Running;
                 file.OutputCount = 0;
@@ -280,8 +280,8 @@ public sealed class SplitMergeEngine {
 
                         var wanted = !string.IsNullOrWhiteSpace(file.Range) ? PageRanges.Parse(file.Range, document.PageCount)?.SelectMany(p => p).ToList()
                                    : Enumerable.Range(0, document.PageCount).ToList();
-                        if (wanted is null) throw new InvalidOperationException(Text.T("those pages don't fit this file", "te strony nie pasują do tego pliku"));
-                        if (wanted.Count == 0) throw new InvalidOperationException(Text.T("the split found nothing to write", "podział nie znalazł nic do zapisania"));
+                        if (wanted is null) throw new InvalidOperationException(Text.T("te strony nie pasują do tego pliku", "those pages don't fit this file"));
+                        if (wanted.Count == 0) throw new InvalidOperationException(Text.T("podział nie znalazł nic do zapisania", "the split found nothing to write"));
 
                         var localOf = new Dictionary<int, int>();
                         for (var i = 0; i < wanted.Count; i++) localOf.TryAdd(wanted[i], i);
@@ -297,7 +297,7 @@ public sealed class SplitMergeEngine {
                 } catch (Exception ex) when (ex is not OperationCanceledException) {
                     file.Status = FileStatus.Failed;
                     file.Error = ex is InvalidOperationException ? ex.Message : PdfOpener.Describe(ex);
-                    log.Add(LogFile(file, "failed", file.Error));
+                    log.Add(LogFile(file, L.EntryFailed(), file.Error));
                 }
             }
 
@@ -336,14 +336,14 @@ public sealed class SplitMergeEngine {
                 // end is exclusive, so it is already the 1-based number of the run's last page.
                 // Pages 0..4 give "1-5".
                 var name = outputs.Count == 1 ? settings.Merge.FileName.Trim()
-                                              : OutputNamer.Fill("{base} part {n} of {total}", settings.Merge.FileName.Trim(), n + 1, outputs.Count, start + 1, end, null);
+                                              : OutputNamer.Fill($"{OutputNamer.Token.FileName} part {OutputNamer.Token.Sequence} of {outputs.Count}", settings.Merge.FileName.Trim(), n + 1, outputs.Count, start + 1, end, Text.None);
                 var path = naming.Unique(root, name);
 
                 // Only bookmarks inside this run are kept, rebased so that page start becomes page
                 // 0.
                 var keep = bookmarks.Where(b => b.Page >= start && b.Page < end).Select(b => { var copy = b.Clone(); copy.Page = b.Page - start; return copy; });
                 var (verified, size) = Write(pages[start..end], keep, infoFrom, settings, activated, path, ct);
-                log.Add(new JobLogEntry(sourceNames, path, end - start, outputs.Count == 1 ? Text.None : $"{start + 1}-{end}", size, "written", verified, null));
+                log.Add(new JobLogEntry(sourceNames, path, end - start, outputs.Count == 1 ? Text.None : $"{start + 1}-{end}", size, L.EntryOk(), verified, null));
             }
 
             // Every merged file reports the same number of outputs.
@@ -352,7 +352,7 @@ public sealed class SplitMergeEngine {
         } catch (Exception ex) when (ex is not OperationCanceledException) {
             var message = ex is InvalidOperationException ? ex.Message : PdfOpener.Describe(ex);
             foreach (var file in merged) { file.Status = FileStatus.Failed; file.Error = message; }
-            log.Add(new JobLogEntry(settings.Merge.FileName, Text.None, 0, Text.None, 0, "failed", Text.None, message));
+            log.Add(new JobLogEntry(settings.Merge.FileName, Text.None, 0, Text.None, 0, L.EntryFailed(), Text.None, message));
         } finally {
             foreach (var source in sources) source.Dispose();
         }
@@ -468,9 +468,9 @@ public sealed class SplitMergeEngine {
                 var options = new UglyToad.PdfPig.ParsingOptions { Password = password ?? Text.None };
                 using var check = UglyToad.PdfPig.PdfDocument.Open(path, options);
                 // Verification compares only the page count.
-                verified = check.NumberOfPages == pages.Count ? "verified" : "check failed";
+                verified = check.NumberOfPages == pages.Count ? L.Verified() : L.CheckFailed();
             } catch (Exception) {
-                verified = "check failed";
+                verified = L.CheckFailed();
             }
         }
         return (verified, new FileInfo(path).Length);

@@ -1,0 +1,114 @@
+namespace a;
+
+/// <summary>
+/// Stand-in for the program's hidden string table, which is not part of these sources: each entry
+/// gives back its own name, not the hidden text. Two exceptions the code itself needs:
+/// <see cref="캵"/> is empty (every field it sets is documented as empty while new), and
+/// <see cref="캲"/>, the licence server's address, is a URN so that it parses as an absolute URI;
+/// it names no host and is never reached.
+/// </summary>
+internal static class z
+{
+    public static string 캍() => nameof(캍);
+    public static string 캎() => nameof(캎);
+    public static string 캏() => nameof(캏);
+    public static string 캒() => nameof(캒);
+    public static string 캔() => nameof(캔);
+    public static string 캕() => nameof(캕);
+    public static string 캖() => nameof(캖);
+    public static string 캗() => nameof(캗);
+    public static string 캛() => nameof(캛);
+    public static string 캝() => nameof(캝);
+    public static string 캡() => nameof(캡);
+    public static string 캢() => nameof(캢);
+    public static string 캣() => nameof(캣);
+    public static string 캤() => nameof(캤);
+    public static string 캥캨() => nameof(캥캨);
+    public static string 캥컸() => nameof(캥컸);
+    public static string 캥켅() => nameof(캥켅);
+    public static string 캧() => nameof(캧);
+    public static string 캫() => nameof(캫);
+    public static string 캮() => nameof(캮);
+    public static string 캰() => nameof(캰);
+    public static string 캱() => nameof(캱);
+    public static string 캲() => "urn:" + nameof(캲);
+    public static string 캳() => nameof(캳);
+    public static string 캴() => nameof(캴);
+    public static string 캵() => "";
+    public static string 캶() => nameof(캶);
+    public static string 캷() => nameof(캷);
+    public static string 캸() => nameof(캸);
+    public static string 캹() => nameof(캹);
+    public static string 캻() => nameof(캻);
+    public static string 캿() => nameof(캿);
+    public static string 컃() => nameof(컃);
+    public static string 컄() => nameof(컄);
+    public static string 컅() => nameof(컅);
+    public static string 컆() => nameof(컆);
+    public static string 컈() => nameof(컈);
+    public static string 컉() => nameof(컉);
+    public static string 컌() => nameof(컌);
+    public static string 컎() => nameof(컎);
+    public static string 컏() => nameof(컏);
+    public static string 컑() => nameof(컑);
+    public static string 컒() => nameof(컒);
+    public static string 컖() => nameof(컖);
+    public static string 컗() => nameof(컗);
+    public static string 컚() => nameof(컚);
+    public static string 컛() => nameof(컛);
+    public static string 컜() => nameof(컜);
+    public static string 컝() => nameof(컝);
+    public static string 컟() => nameof(컟);
+    public static string 컠() => nameof(컠);
+    public static string 컡() => nameof(컡);
+    public static string 컧() => nameof(컧);
+    public static string 컪() => nameof(컪);
+    public static string 컫() => nameof(컫);
+    public static string 컬() => nameof(컬);
+    public static string 컭() => nameof(컭);
+    public static string 컰() => nameof(컰);
+    public static string 컱() => nameof(컱);
+    public static string 컴() => nameof(컴);
+    public static string 컶() => nameof(컶);
+    public static string 컷() => nameof(컷);
+    public static string 컻() => nameof(컻);
+    public static string 컼() => nameof(컼);
+    public static string 컾() => nameof(컾);
+    public static string 컿() => nameof(컿);
+    public static string 케() => nameof(케);
+    public static string 켂() => nameof(켂);
+    public static string 켃() => nameof(켃);
+    public static string 켄() => nameof(켄);
+    public static string 켅캎() => nameof(켅캎);
+    public static string 켅캓() => nameof(켅캓);
+    public static string 켅캚() => nameof(켅캚);
+    public static string 켅캟() => nameof(켅캟);
+    public static string 켅캪() => nameof(켅캪);
+    public static string 켅캭() => nameof(켅캭);
+    public static string 켅캽() => nameof(켅캽);
+    public static string 켅캾() => nameof(켅캾);
+    public static string 켅컀() => nameof(켅컀);
+    public static string 켅컂() => nameof(켅컂);
+    public static string 켅컇() => nameof(켅컇);
+    public static string 켅컋() => nameof(켅컋);
+    public static string 켅컍() => nameof(켅컍);
+    public static string 켅컓() => nameof(켅컓);
+    public static string 켅컔() => nameof(켅컔);
+    public static string 켅컕() => nameof(켅컕);
+    public static string 켅컘() => nameof(켅컘);
+    public static string 켅컞() => nameof(켅컞);
+    public static string 켅컢() => nameof(켅컢);
+    public static string 켅컣() => nameof(켅컣);
+    public static string 켅컦() => nameof(켅컦);
+    public static string 켅컩() => nameof(켅컩);
+    public static string 켅컮() => nameof(켅컮);
+    public static string 켅컯() => nameof(켅컯);
+    public static string 켅컲() => nameof(켅컲);
+    public static string 켅컹() => nameof(켅컹);
+    public static string 켅컺() => nameof(켅컺);
+    public static string 켇() => nameof(켇);
+    public static string 켈() => nameof(켈);
+    public static string 켉() => nameof(켉);
+    public static string 켊() => nameof(켊);
+    public static string 켋() => nameof(켋);
+}
