@@ -71,5 +71,5 @@ public abstract class TempFolder : IDisposable
 
     protected string In(params string[] parts) => Path.Combine([Root, .. parts]);
 
-    public void Dispose() => Directory.Delete(Root, true);
+    public virtual void Dispose() => Directory.Delete(Root, true);
 }

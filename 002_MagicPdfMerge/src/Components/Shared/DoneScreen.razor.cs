@@ -35,12 +35,12 @@ public class DoneScreen : SessionComponent
         var result = Session.Result;
         if (result is null) return;
 
-        // Any status other than exactly "Done" counts as failed, so the two lists always split
-        // every entry between them; the comparison is case-sensitive.
-        var saved = result.Entries.Where(e => e.Status == "Done").ToList();
-        var failed = result.Entries.Where(e => e.Status != "Done").ToList();
+        // Any status other than exactly Core's EntryOk counts as failed, so the two lists always
+        // split every entry between them; the comparison is case-sensitive.
+        var saved = result.Entries.Where(e => e.Status == Core.L.EntryOk()).ToList();
+        var failed = result.Entries.Where(e => e.Status != Core.L.EntryOk()).ToList();
         // Counted only among saved entries, so verifiedCount never exceeds saved.Count.
-        int verifiedCount = saved.Count(e => e.Verified == "Yes");
+        int verifiedCount = saved.Count(e => e.Verified == Core.L.Verified());
         var shownRows = saved.Take(MaxRows).ToList();
 
         __builder.OpenElement(0, "section");
@@ -128,9 +128,9 @@ public class DoneScreen : SessionComponent
                 __builder.CloseElement();
                 __builder.AddMarkupContent(54, "\n                            ");
                 __builder.OpenElement(55, "td");
-                // Verified is a string: "Yes" and "No" get tags, and any other value leaves the
-                // cell empty.
-                if (row.Verified == "Yes") {
+                // Verified is a string: Core's Verified and CheckFailed get tags, and any other
+                // value leaves the cell empty.
+                if (row.Verified == Core.L.Verified()) {
                     __builder.OpenElement(56, "span");
                     __builder.AddAttribute(57, "class", "tag tag-ok");
                     __builder.OpenComponent<Icon>(58);
@@ -139,7 +139,7 @@ public class DoneScreen : SessionComponent
                     __builder.CloseComponent();
                     __builder.AddContent(61, L["done.verified"]);
                     __builder.CloseElement();
-                } else if (row.Verified == "No") {
+                } else if (row.Verified == Core.L.CheckFailed()) {
                     __builder.OpenElement(62, "span");
                     __builder.AddAttribute(63, "class", "tag tag-warn");
                     __builder.OpenComponent<Icon>(64);

@@ -268,7 +268,7 @@ public class FilesStep : SessionComponent
             builder.OpenElement(118, "button");
             builder.AddAttribute(119, "class", "btn btn-primary btn-lg");
             builder.AddAttribute(120, "type", "button");
-            builder.AddAttribute(121, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Session.GoTo(2)));
+            builder.AddAttribute(121, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Session.GoTo(WizardStep.Mode)));
             builder.AddContent(122, L.F("files.continue", L.Count("n.files", Session.Files.Count)));
             builder.CloseElement();
             builder.CloseElement();

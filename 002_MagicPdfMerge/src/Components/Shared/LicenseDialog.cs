@@ -229,6 +229,13 @@ public class LicenseDialog : SessionComponent
                 builder.AddAttribute(54, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Close));
                 builder.AddContent(55, L["common.done"]);
                 builder.CloseElement();
+                builder.OpenElement(126, "button");
+                builder.AddAttribute(127, "class", "btn");
+                builder.AddAttribute(128, "type", "button");
+                builder.AddAttribute(129, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Deactivate));
+                builder.AddAttribute(130, "disabled", working);
+                builder.AddContent(131, working ? L["lic.checking"] : L["lic.release"]);
+                builder.CloseElement();
                 builder.CloseElement();
             }
             else

@@ -1,4 +1,5 @@
 using MagicPdfMerge.Core;
+using MagicPdfMerge.Services;
 
 namespace MagicPdfMerge.Components.Shared;
 
@@ -26,6 +27,6 @@ public partial class ModeStep
     {
         // Invalid patterns show no example instead of a broken name.
         if (!OutputNamer.IsValidPattern(S.Split.Pattern)) return "";
-        return OutputNamer.Fill(S.Split.Pattern, name, index: 1, total: 12, page: 1, pageTotal: 4, marker: "Chapter 1") + ".pdf";
+        return OutputNamer.Fill(S.Split.Pattern, name, n: 1, count: 12, from: 1, to: 4, label: "Chapter 1") + ".pdf";
     }
 }

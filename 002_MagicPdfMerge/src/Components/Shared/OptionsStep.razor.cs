@@ -1,5 +1,6 @@
 using System.Linq;
 using MagicPdfMerge.Core;
+using MagicPdfMerge.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -65,11 +66,11 @@ public class OptionsStep : SessionComponent
         builder.AddMarkupContent(20, "\n            ");
         builder.AddContent(21, Protection(OutputProtection.None, L["prot.none"], L["prot.none.help"]));
         builder.AddMarkupContent(22, "\n            ");
-        builder.AddContent(23, Protection(OutputProtection.NewPassword, L["prot.new"], L["prot.new.help"]));
-        // The password fields exist only while NewPassword is picked. Picking None hides them but
+        builder.AddContent(23, Protection(OutputProtection.Password, L["prot.new"], L["prot.new.help"]));
+        // The password fields exist only while Password is picked. Picking None hides them but
         // leaves OpenPassword, ConfirmPassword, OwnerPassword and the permit flags in S.Security
         // as they were.
-        if (S.Security.Mode == OutputProtection.NewPassword)
+        if (S.Security.Mode == OutputProtection.Password)
         {
             // An empty confirmation is not a mismatch, so no error shows before the user starts
             // the second field. Comparison is ordinal string equality: "abc" against "ab" is a
@@ -412,8 +413,8 @@ public class OptionsStep : SessionComponent
         builder.AddContent(222, L["card.protection"]);
         builder.CloseElement();
         builder.OpenElement(223, "dd");
-        // Any mode other than NewPassword is shown with the None label.
-        builder.AddContent(224, S.Security.Mode == OutputProtection.NewPassword ? L["prot.new"] : L["prot.none"]);
+        // Any mode other than Password is shown with the None label.
+        builder.AddContent(224, S.Security.Mode == OutputProtection.Password ? L["prot.new"] : L["prot.none"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -423,7 +424,7 @@ public class OptionsStep : SessionComponent
         builder.AddAttribute(228, "type", "button");
         // Navigation only happens from this button, so a job cannot move on while SettingsErrors
         // has entries.
-        builder.AddAttribute(229, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Session.GoTo(4)));
+        builder.AddAttribute(229, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Session.GoTo(WizardStep.Review)));
         // A bool attribute value: Blazor renders "disabled" when true and leaves it out when
         // false, so the button is enabled only while SettingsErrors is empty.
         builder.AddAttribute(230, "disabled", Session.SettingsErrors.Count > 0);

@@ -88,22 +88,22 @@ public class SaveStep : SessionComponent
                 builder.OpenElement(19, "li");
 
                 builder.OpenElement(20, "span");
-                // Any level other than Ok or Error is shown with the warning style.
+                // Any level other than Fine or Problem is shown with the warning style.
                 var tagClass = check.Level switch
                 {
-                    CheckLevel.Ok => "tag-ok",
-                    CheckLevel.Error => "tag-err",
+                    CheckLevel.Fine => "tag-ok",
+                    CheckLevel.Problem => "tag-err",
                     _ => "tag-warn",
                 };
                 builder.AddAttribute(21, "class", "tag " + tagClass);
                 builder.OpenComponent<Icon>(22);
-                builder.AddComponentParameter(23, "Name", check.Level == CheckLevel.Ok ? "check" : "alert");
+                builder.AddComponentParameter(23, "Name", check.Level == CheckLevel.Fine ? "check" : "alert");
                 builder.AddComponentParameter(24, "Class", "icon-sm");
                 builder.CloseComponent();
                 var tagText = check.Level switch
                 {
-                    CheckLevel.Ok => L["checks.fine"],
-                    CheckLevel.Error => L["checks.problem"],
+                    CheckLevel.Fine => L["checks.fine"],
+                    CheckLevel.Problem => L["checks.problem"],
                     _ => L["checks.look"],
                 };
                 builder.AddContent(25, tagText);
@@ -506,9 +506,9 @@ public class ProgressScreen : SessionComponent
             var state = f.Status switch
             {
                 FileStatus.Done => L["run.filedone"],
-                FileStatus.Working => L["run.working"],
+                FileStatus.Running => L["run.working"],
                 FileStatus.Failed => f.Error ?? L["run.failed"],
-                FileStatus.Waiting => L["run.waiting"],
+                FileStatus.Ready => L["run.waiting"],
                 _ => L["files.skipped"],
             };
             builder.AddContent(42, state);

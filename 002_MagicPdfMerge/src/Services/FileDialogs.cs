@@ -1,0 +1,40 @@
+using System.Diagnostics;
+
+namespace MagicPdfMerge.Services;
+
+/// <summary>
+/// The seam between the screens and the system's pickers: each head picks in its own way; opening a
+/// folder or a file goes to the system shell.
+/// </summary>
+public abstract class FileDialogs
+{
+    /// <summary>PDFs and pictures to add; empty when cancelled.</summary>
+    public abstract Task<IReadOnlyList<string>> PickFilesAsync();
+
+    /// <summary>A folder, or null when cancelled.</summary>
+    public abstract Task<string?> PickFolderAsync();
+
+    /// <summary>The text of a file the user picks, or null when cancelled.</summary>
+    public abstract Task<string?> PickTextAsync(string title);
+
+    /// <summary>Saves text where the user says; gives back the path, or null when cancelled.</summary>
+    public abstract Task<string?> SaveTextAsync(string suggestedName, string text);
+
+    /// <summary>Shows a folder; <paramref name="select"/> names the file the user is after.</summary>
+    public void OpenFolder(string? folder, string? select = null) => Open(folder ?? Path.GetDirectoryName(select));
+
+    public void OpenFile(string? path) => Open(path);
+
+    private static void Open(string? path)
+    {
+        if (string.IsNullOrEmpty(path)) return;
+        try
+        {
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error("Open " + path, ex);
+        }
+    }
+}
