@@ -22,7 +22,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<ILicenseService>(_ => new LicenseService(dataFolder));
         builder.Services.AddSingleton<Lang>();
         builder.Services.AddSingleton<JobSession>();
-        builder.Services.AddSingleton<FileDialogs>();
+        builder.Services.AddSingleton<FileDialogs, MauiFileDialogs>();
 
         SystemFontResolver.EnsureInstalled();
         // This only logs; the process still terminates after an unhandled exception.
