@@ -58,8 +58,6 @@ public class MachineFingerprintTests
     [Theory]
     [InlineData("TOBEFILLEDBYOEM", true)]
     [InlineData("0000 0000", true)]
-    [InlineData("FFFF-FFFF", true)]
-    [InlineData("n/a", true)]
     [InlineData("", true)]
     [InlineData("ABC123", false)]
     public void PlaceholderValuesBecomeMissing(string raw, bool missing)

@@ -18,6 +18,7 @@ public sealed class JobSession
     /// <summary>Passwords typed in this session, tried on files added later; kept in memory only.</summary>
     private readonly List<string> passwords = [];
     private CancellationTokenSource? running;
+    private JobFile? selected;
 
     public JobSession(ProfileStore store, ILicenseService license, Lang lang)
     {
@@ -38,9 +39,10 @@ public sealed class JobSession
 
     public IReadOnlyList<JobFile> Files => files;
 
-    public int SelectedIndex { get; private set; } = -1;
+    public int SelectedIndex => selected is null ? -1 : files.IndexOf(selected);
 
-    public JobFile? Selected => SelectedIndex >= 0 && SelectedIndex < files.Count ? files[SelectedIndex] : null;
+    /// <summary>The selected file while it is listed.</summary>
+    public JobFile? Selected => SelectedIndex >= 0 ? selected : null;
 
     public SortOrder Sort { get; private set; } = SortOrder.Added;
 
@@ -63,20 +65,19 @@ public sealed class JobSession
         var known = passwords.ToList();
         var added = await Task.Run(() => wanted.Select(p => JobFile.FromPath(p, known)).ToList());
         files.AddRange(added);
-        if (SelectedIndex < 0) SelectedIndex = files.IndexOf(added[0]);
+        if (Selected is null) selected = added[0];
         SetSort(Sort);
     }
 
     /// <summary>A position outside the list selects nothing.</summary>
     public void Select(int index)
     {
-        SelectedIndex = index >= 0 && index < files.Count ? index : -1;
+        selected = index >= 0 && index < files.Count ? files[index] : null;
         Notify();
     }
 
     public void SetSort(SortOrder order)
     {
-        var selected = Selected;
         Sort = order;
         IEnumerable<JobFile>? sorted = order switch
         {
@@ -91,7 +92,6 @@ public sealed class JobSession
             files.Clear();
             files.AddRange(list);
         }
-        SelectedIndex = selected is null ? -1 : files.IndexOf(selected);
         Notify();
     }
 
@@ -99,28 +99,23 @@ public sealed class JobSession
     public void Move(int from, int to)
     {
         if (from < 0 || from >= files.Count || to < 0 || to >= files.Count || from == to) return;
-        var selected = Selected;
         var file = files[from];
         files.RemoveAt(from);
         files.Insert(to, file);
         Sort = SortOrder.Manual;
-        SelectedIndex = selected is null ? -1 : files.IndexOf(selected);
         Notify();
     }
 
     public void Remove(int index)
     {
         if (index < 0 || index >= files.Count) return;
-        var selected = Selected;
         files.RemoveAt(index);
-        SelectedIndex = selected is null ? -1 : files.IndexOf(selected);
         Notify();
     }
 
     public void Clear()
     {
         files.Clear();
-        SelectedIndex = -1;
         Checks = null;
         Notify();
     }
@@ -141,8 +136,7 @@ public sealed class JobSession
                 foreach (var other in others) other.Refresh([password]);
         });
         if (file.Status != FileStatus.NeedsPassword && !passwords.Contains(password)) passwords.Add(password);
-        if (Checks is not null) Checks = Preflight.Run(files, Settings, Activated);
-        Notify();
+        RefreshChecks();
         return file.Status switch
         {
             FileStatus.NeedsPassword => (false, lang["pw.wrong"]),
@@ -165,11 +159,7 @@ public sealed class JobSession
     public IEnumerable<string> ProfileNames => store.ProfileNames;
 
     /// <summary>Every edit of <see cref="Settings"/> reports here.</summary>
-    public void SettingsChanged()
-    {
-        if (Checks is not null) Checks = Preflight.Run(files, Settings, Activated);
-        Notify();
-    }
+    public void SettingsChanged() => RefreshChecks();
 
     /// <summary>Writes the edited settings into the current profile; the store never writes passwords.</summary>
     public void PersistCurrentProfile()
@@ -232,14 +222,23 @@ public sealed class JobSession
 
     public IReadOnlyList<CheckItem>? Checks { get; private set; }
 
-    public bool HasBlockingProblems => Preflight.Run(files, Settings, Activated).Any(c => c.Level == CheckLevel.Problem);
+    public bool HasBlockingProblems => Check().Any(c => c.Level == CheckLevel.Problem);
 
     public void RunChecks()
     {
-        Checks = Preflight.Run(files, Settings, Activated);
+        Checks = Check();
         ChecksOpen = true;
         Notify();
     }
+
+    /// <summary>Checks already run follow the files and settings as they change.</summary>
+    private void RefreshChecks()
+    {
+        if (Checks is not null) Checks = Check();
+        Notify();
+    }
+
+    private IReadOnlyList<CheckItem> Check() => Preflight.Run(files, Settings, Activated);
 
     // ---- the run ----
 
@@ -271,7 +270,6 @@ public sealed class JobSession
     public void StartOver()
     {
         files.Clear();
-        SelectedIndex = -1;
         Result = null;
         Progress = null;
         Checks = null;
