@@ -152,6 +152,42 @@ public class JobSessionTests : TempFolder
         Assert.True(session.Result.Saved < 40);
         Assert.Equal(WizardStep.Done, session.Step);
     }
+
+    [Fact]
+    public async Task ARunThatCannotStartGoesBackToReviewWithTheReasonAndRunsAgain()
+    {
+        JobSession session = NewSession(Root);
+        await session.AddPathsAsync([Pdfs.Make(In("a.pdf"), 2)]);
+        File.WriteAllText(In("taken"), "a file, not a folder");
+        session.Settings.Output.Folder = In("taken", "out");
+
+        await session.RunAsync();
+
+        Assert.Equal((WizardStep.Review, null), (session.Step, session.Result));
+        CheckItem reason = Assert.Single(session.Checks!, c => c.Level == CheckLevel.Problem);
+        Assert.StartsWith("The run could not start: ", reason.Message);
+        session.Settings.Output.Folder = In("out");
+        session.SettingsChanged();
+        Assert.DoesNotContain(session.Checks!, c => c.Level == CheckLevel.Problem);
+        await session.RunAsync();
+        Assert.Equal((WizardStep.Done, 2), (session.Step, session.Result!.Saved));
+    }
+
+    [Fact]
+    public async Task RemovingAFileDropsTheChecksThatNamedIt()
+    {
+        JobSession session = NewSession(Root);
+        await session.AddPathsAsync([Pdfs.Make(In("a.pdf"), 1), Pdfs.Make(In("locked.pdf"), 1, password: "pw")]);
+        session.Settings.Output.Folder = In("out");
+        session.RunChecks();
+        int locked = session.Files[1].Id;
+        Assert.Contains(session.Checks!, c => c.FileId == locked);
+
+        session.Remove(1);
+
+        Assert.DoesNotContain(session.Checks!, c => c.FileId == locked);
+        Assert.False(session.HasBlockingProblems);
+    }
 }
 
 public class LangTests

@@ -92,7 +92,7 @@ public sealed class JobSession
             files.Clear();
             files.AddRange(list);
         }
-        Notify();
+        RefreshChecks();
     }
 
     /// <summary>Moves a file to another position; the order becomes manual.</summary>
@@ -103,21 +103,20 @@ public sealed class JobSession
         files.RemoveAt(from);
         files.Insert(to, file);
         Sort = SortOrder.Manual;
-        Notify();
+        RefreshChecks();
     }
 
     public void Remove(int index)
     {
         if (index < 0 || index >= files.Count) return;
         files.RemoveAt(index);
-        Notify();
+        RefreshChecks();
     }
 
     public void Clear()
     {
         files.Clear();
-        Checks = null;
-        Notify();
+        RefreshChecks();
     }
 
     /// <summary>
@@ -231,7 +230,7 @@ public sealed class JobSession
         Notify();
     }
 
-    /// <summary>Checks already run follow the files and settings as they change.</summary>
+    /// <summary>Checks already run follow the file list and settings as they change.</summary>
     private void RefreshChecks()
     {
         if (Checks is not null) Checks = Check();
@@ -256,6 +255,15 @@ public sealed class JobSession
         try
         {
             Result = await new SplitMergeEngine().RunAsync(files.ToList(), Settings, Activated, progress, cancel.Token);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // The engine throws for settings or an output folder it cannot use: back to Review, where the checks show why.
+            AppLog.Error("Run", ex);
+            Checks = [.. Check(), new CheckItem(CheckLevel.Problem, CheckKind.OutputFolder, lang.F("run.notstarted", ex.Message))];
+            ChecksOpen = true;
+            GoTo(WizardStep.Review);
+            return;
         }
         finally
         {
