@@ -281,9 +281,8 @@ namespace MagicPdfMerge.Core
 
                 string? candidate = ExtractEncryptDictionaryBody(head, openPos);
 
-                // Requires the exact spelling "/Filter/Standard" with no whitespace between key
-                // and value.
-                if (candidate is not null && candidate.Contains(FilterStandard, StringComparison.Ordinal))
+                // Requires "/Filter /Standard"; white space between key and value is allowed.
+                if (candidate is not null && RegexFilter().Match(candidate).Groups[1].Value == "Standard")
                     return candidate;
             }
 
@@ -362,8 +361,6 @@ namespace MagicPdfMerge.Core
         }
 
         private const string BlankCharacter = " ";
-
-        private const string FilterStandard = "/Filt" + "er" + "/Standard";
 
         private const string ObjEnd = " " + "ob" + "j";
 

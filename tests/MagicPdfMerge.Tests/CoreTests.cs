@@ -201,6 +201,21 @@ public class PdfPartsTests : TempFolder
     }
 
     [Fact]
+    public void ProtectionIsReadWhereTheFilterIsWrittenWithWhiteSpace()
+    {
+        string locked = Pdfs.Make(In("locked.pdf"), 1, password: "pw");
+        string raw = File.ReadAllText(locked, System.Text.Encoding.Latin1);
+        int filter = raw.IndexOf("/Filter/Standard", StringComparison.Ordinal);
+        int lineBreak = raw.LastIndexOf("obj\n", filter, StringComparison.Ordinal) + 3;
+        // The line break after "obj" makes room for the space, so the cross-reference offsets still hold.
+        File.WriteAllText(locked, raw[..lineBreak] + raw[(lineBreak + 1)..filter] + "/Filter /Standard" + raw[(filter + 16)..], System.Text.Encoding.Latin1);
+
+        JobFile file = JobFile.FromPath(locked, ["pw"]);
+
+        Assert.Equal((FileStatus.Ready, ProtectionKind.OpenPassword, "128 bit AES"), (file.Status, file.Protection.Kind, file.Protection.Algorithm));
+    }
+
+    [Fact]
     public void OutlineLevelsRebuildTheTree()
     {
         using var document = new PdfDocument();
