@@ -1,5 +1,4 @@
 using MagicPdfMerge.Core;
-using MagicPdfMerge.Services;
 
 namespace MagicPdfMerge.Components.Shared;
 
