@@ -41,19 +41,24 @@ public static class AppLog
     }
 }
 
-/// <summary>Opens web addresses in the user's browser.</summary>
+/// <summary>Hands web addresses, files and folders to the system shell: the browser, a viewer, the file manager.</summary>
 public static class AppLinks
 {
     public static Task OpenAsync(string url)
     {
+        Open(url);
+        return Task.CompletedTask;
+    }
+
+    public static void Open(string target)
+    {
         try
         {
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
         }
         catch (Exception ex)
         {
-            AppLog.Error("Open " + url, ex);
+            AppLog.Error("Open " + target, ex);
         }
-        return Task.CompletedTask;
     }
 }

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace MagicPdfMerge.Services;
 
 /// <summary>
@@ -27,14 +25,6 @@ public abstract class FileDialogs
 
     private static void Open(string? path)
     {
-        if (string.IsNullOrEmpty(path)) return;
-        try
-        {
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-        }
-        catch (Exception ex)
-        {
-            AppLog.Error("Open " + path, ex);
-        }
+        if (!string.IsNullOrEmpty(path)) AppLinks.Open(path);
     }
 }
