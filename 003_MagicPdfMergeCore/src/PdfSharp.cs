@@ -144,7 +144,7 @@ namespace MagicPdfMerge.Core
 
             const string TypeEncrypt = "/Type/Encrypt";
             int p = text.IndexOf(TypeEncrypt, StringComparison.Ordinal);
-            while (p >= 0 && (p + 3 < text.Length && char.IsLetter(text[p + 3])))
+            while (p >= 0 && (p + TypeEncrypt.Length < text.Length && char.IsLetter(text[p + TypeEncrypt.Length])))
                 // Reject a longer identifier that merely starts with the token.
                 p = text.IndexOf(TypeEncrypt, p + 3, StringComparison.Ordinal);
 

@@ -325,9 +325,9 @@ public sealed class SplitMergeEngine {
 
             var outputs = settings.Merge.SplitBySize ? BySize(pages, (long)(settings.Merge.MaxSizeMb * 1024d * 1024d), ct) : new List<(int Start, int End)> { (0, pages.Count) };
             var naming = new OutputNamer();
-            // Properties come from the first opened PDF. This is null when only pictures were
+            // Properties come from the first merged PDF. This is null when only pictures were
             // merged.
-            var infoFrom = sources.FirstOrDefault()?.Document;
+            var infoFrom = opened.Select(x => x.Pages[0].Doc).FirstOrDefault(d => d is not null);
             var sourceNames = opened.Count == 1 ? opened[0].File.Path : string.Join(", ", opened.Select(x => x.File.Name));
 
             for (var n = 0; n < outputs.Count; n++) {
