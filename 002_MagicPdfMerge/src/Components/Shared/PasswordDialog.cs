@@ -36,6 +36,7 @@ public class PasswordDialog : SessionComponent
             shownFor = file.Id;
             password = "";
             error = null;
+            StateHasChanged();
             await JS.InvokeVoidAsync("msr.showModal", dlg);
             await JS.InvokeVoidAsync("msr.focus", input);
         }

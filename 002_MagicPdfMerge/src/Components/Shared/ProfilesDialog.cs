@@ -23,6 +23,7 @@ public class ProfilesDialog : SessionComponent
         if (Open && !shown)
         {
             shown = true; name = "";
+            StateHasChanged();
             await JS.InvokeVoidAsync("msr.showModal", dlg);
         }
         else if (!Open && shown)
