@@ -4,7 +4,7 @@ using ClosedXML.Excel;
 
 namespace MagicPdfMerge.Core;
 
-/// <summary>로그 한 행 (설계서 §4.4).</summary>
+/// <summary>로그 한 행.</summary>
 public sealed record JobLogEntry(
     string SourceFile, string OutputFile, int Pages, string PageRange,
     long SizeBytes, string Status, string Verified, string? Note);
@@ -12,7 +12,7 @@ public sealed record JobLogEntry(
 /// <summary>
 /// 작업 결과 로그 — CSV(UTF-8 BOM, 엑셀 한글 정상) 또는 XLSX(ClosedXML).
 /// <para>
-/// 파일명은 <c>MagicPdfMerge_log_yyyyMMdd_HHmmss.csv</c> (설계서 §4.4).
+/// 파일명은 <c>{title}_log_yyyyMMdd_HHmmss.csv</c>.
 /// </para>
 /// </summary>
 public static class JobLogWriter

@@ -4,7 +4,7 @@ using System.Linq;
 namespace MagicPdfMerge.Core;
 
 /// <summary>
-/// 파일명 패턴({name}·{n}·{from}·{to}·{label}) 치환과 중복 방지 (설계서 §2.5, §2.6).
+/// 파일명 패턴({name}·{n}·{from}·{to}·{label}) 치환과 중복 방지.
 /// 치환은 <b>끝난 뒤 정규화</b>한다 — 원본 파일명 안의 /,\ 가 폴더 구조를 만들지 못하게 함.
 /// </summary>
 public sealed class OutputNamer
@@ -49,7 +49,7 @@ public sealed class OutputNamer
             .Replace(Token.Label, string.IsNullOrWhiteSpace(label) ? seq : label, StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>입력에 없는 출력 파일명 결정 — 동일명은 번호 접미 (설계서 §2.6).</summary>
+    /// <summary>입력에 없는 출력 파일명 결정 — 동일명은 번호 접미.</summary>
     public string Unique(string folder, string name)
     {
         // Fill does not sanitize its result, so the name is normalized here, after substitution.

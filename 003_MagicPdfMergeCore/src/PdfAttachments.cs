@@ -4,7 +4,7 @@ using PdfSharp.Pdf.Advanced;
 
 namespace MagicPdfMerge.Core;
 
-/// <summary>PDF에 달린 파일첨부를 풀어낸다 (설계서 §09 P11).</summary>
+/// <summary>PDF에 달린 파일첨부를 풀어낸다.</summary>
 public static class PdfAttachments
 {
     /// <summary>내장 파일(/EF)을 가진 파일 명세마다 그 내용을 폴더에 쓰고, 쓴 파일 수를 돌려준다.</summary>

@@ -5,7 +5,7 @@ using PdfSharp.Pdf.Advanced;
 namespace MagicPdfMerge.Core;
 
 /// <summary>
-/// 원본 ↔ 산출본 문서 속성 대조값 (설계서 §12.3) —
+/// 원본 ↔ 산출본 문서 속성 대조값 —
 /// 쪽수 · 북마크 수 · 양식 필드 수 · 첨부 수 · 서명 수.
 /// </summary>
 public sealed record PdfFacts(int Pages, int Bookmarks, int FormFields, int Attachments, int Signatures)
@@ -106,7 +106,7 @@ public sealed record PdfFacts(int Pages, int Bookmarks, int FormFields, int Atta
         return n;
     }
 
-    /// <summary>산출본이 원본과 다른 항목 (설계서 §12.3).</summary>
+    /// <summary>산출본이 원본과 다른 항목.</summary>
     public IReadOnlyList<string> DifferencesFrom(PdfFacts original)
     {
         var diffs = new List<string>();
