@@ -86,11 +86,11 @@ namespace MagicPdfMerge.Core
             // Every hit is parsed in file order and a later successful parse replaces an earlier
             // one, so the last parsable dictionary in the file wins.
             EncryptDictionary? best = null;
-            foreach (long pos in IndexOfAll(fs, AsciiTrailer))
+            foreach (long pos in IndexOfAll(fs, EncryptKey))
             {
                 // 64 bytes is enough to hold an indirect reference such as "12 0 R" plus
                 // surrounding whitespace.
-                string ahead = ReadLatin1(fs, pos + AsciiTrailer.Length, 64);
+                string ahead = ReadLatin1(fs, pos + EncryptKey.Length, 64);
                 // Reject a longer identifier the prefix merely matches.
                 if (ahead.Length > 0 && (char.IsLetterOrDigit(ahead[0]) || ahead[0] is '_'))
                     continue;
@@ -101,12 +101,12 @@ namespace MagicPdfMerge.Core
                 {
                     // Each indirect reference costs another full pass over the file to find its
                     // object header.
-                    keyed = TryExtractScanMiss(fs, rm.Groups[1].Value, rm.Groups[2].Value);
+                    keyed = ReadReferencedDictionary(fs, rm.Groups[1].Value, rm.Groups[2].Value);
                 }
                 else if (ahead.TrimStart().StartsWith("<<", StringComparison.Ordinal))
                 {
                     // Inline `/Encrypt<< ... >>`: pull the body straight out of the literal.
-                    string fromHere = ReadLatin1(fs, pos + AsciiTrailer.Length, 16 * 1024);
+                    string fromHere = ReadLatin1(fs, pos + EncryptKey.Length, WindowSize);
                     // A dictionary longer than the 16 KiB window never balances inside it and
                     // yields null.
                     keyed = ExtractEncryptDictionaryBody(fromHere, fromHere.IndexOf("<<", StringComparison.Ordinal));
@@ -127,7 +127,7 @@ namespace MagicPdfMerge.Core
         /// any byte sequence decodes without loss.
         /// </summary>
         private static readonly System.Text.Encoding Latin1 = System.Text.Encoding.Latin1;
-        private static readonly byte[] AsciiTrailer = Latin1.GetBytes("/Encrypt");
+        private static readonly byte[] EncryptKey = Latin1.GetBytes("/Encrypt");
 
         private static EncryptDictionary? ParseEncryptDictionary(string text)
         {
@@ -140,7 +140,7 @@ namespace MagicPdfMerge.Core
             // dictionaries.
             var rMethod = RegexMethod().Match(text);
 
-            string @base = text;
+            string topLevel = text;
 
             const string TypeEncrypt = "/Type/Encrypt";
             int p = text.IndexOf(TypeEncrypt, StringComparison.Ordinal);
@@ -153,17 +153,17 @@ namespace MagicPdfMerge.Core
                 int bodyStart = text.IndexOf("<<", p, StringComparison.Ordinal);
                 string? body = bodyStart < 0 ? null : ExtractEncryptDictionaryBody(text, bodyStart);
                 if (body is not null)
-                    @base = text.Remove(bodyStart, body.Length);
+                    topLevel = text.Remove(bodyStart, body.Length);
             }
 
             // Absent keys default to V 0, R 0, Length 40 and P -1; e.g. a V 2 dictionary without
             // /Length reports "40 bit RC4".
             return new EncryptDictionary(
                 rFilter.Groups[1].Value,
-                GetInt(RegexV().Match(@base), 0),
-                GetInt(RegexR().Match(@base), 0),
-                GetInt(RegexLength().Match(@base), 40),
-                GetInt(RegexP().Match(@base), -1),
+                GetInt(RegexV().Match(topLevel), 0),
+                GetInt(RegexR().Match(topLevel), 0),
+                GetInt(RegexLength().Match(topLevel), 40),
+                GetInt(RegexP().Match(topLevel), -1),
                 rMethod.Success ? rMethod.Groups[1].Value : null);
         }
 
@@ -259,7 +259,7 @@ namespace MagicPdfMerge.Core
         /// returns the first dictionary body that directly follows it and
         /// carries the standard security filter.
         /// </summary>
-        private static string? TryExtractScanMiss(FileStream fs, string objNum, string gen)
+        private static string? ReadReferencedDictionary(FileStream fs, string objNum, string gen)
         {
             // Builds e.g. "12 0 obj"; only headers with single spaces between the parts are found.
             byte[] tokenBytes = Latin1.GetBytes($"{objNum}{BlankCharacter}{gen}{ObjEnd}");
@@ -272,7 +272,7 @@ namespace MagicPdfMerge.Core
                     continue;
 
                 // The `<<` must follow only whitespace after `obj`.
-                string head = ReadLatin1(fs, pos + tokenBytes.Length, (int)WindowSize);
+                string head = ReadLatin1(fs, pos + tokenBytes.Length, WindowSize);
                 // Anything other than whitespace between "obj" and "<<" means the dictionary is
                 // not the object's direct value, so the hit is skipped.
                 int openPos = head.IndexOf("<<", StringComparison.Ordinal);
@@ -362,11 +362,11 @@ namespace MagicPdfMerge.Core
 
         private const string BlankCharacter = " ";
 
-        private const string ObjEnd = " " + "ob" + "j";
+        private const string ObjEnd = " obj";
 
         /// <summary>
-        /// Bytes read after an object header when looking for its dictionary.
+        /// Bytes read after an object header or an inline /Encrypt key when looking for its dictionary.
         /// </summary>
-        private const long WindowSize = 16 * 1024;
+        private const int WindowSize = 16 * 1024;
     }
 }
