@@ -138,7 +138,7 @@ namespace MagicPdfMerge.Core
         /// </summary>
         private readonly object searchLock = new();
         // Face name → loaded font bytes.
-        private readonly Dictionary<string, byte[]> _sharedTypefaceLookup = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, byte[]> _fontBytes = new(StringComparer.OrdinalIgnoreCase);
         private readonly string[] fontSearchFolders;
 
         public SystemFontResolver(IEnumerable<string>? extraFolders = null)
@@ -205,23 +205,23 @@ namespace MagicPdfMerge.Core
                                  familyName, "Arial", "Helvetica"
                              }.Distinct(StringComparer.OrdinalIgnoreCase))
                 {
-                    if (SharedTypefaceLookup.TryGetValue(candidateFamily, out string[][]? styleOrder))
+                    if (FamilyFiles.TryGetValue(candidateFamily, out string[][]? styleFiles))
                     {
-                        string? path = FindPathInAnyFolder(styleOrder[style]);
+                        string? path = FindPathInAnyFolder(styleFiles[style]);
                         if (path is not null)
-                            return SizeOrDefaultNotEmbedded(candidateFamily, style, path, false, false);
+                            return RegisterFace(candidateFamily, style, path, false, false);
 
                         // No file for the requested style: use the regular face and let PdfSharp simulate the style.
-                        string? regular = FindPathInAnyFolder(styleOrder[0]);
+                        string? regular = FindPathInAnyFolder(styleFiles[0]);
                         if (regular is not null)
-                            return SizeOrDefaultNotEmbedded(candidateFamily, 0, regular, bold, italic);
+                            return RegisterFace(candidateFamily, 0, regular, bold, italic);
                     }
                 }
 
                 // Last resort: any installed .ttf file at all.
                 string? anyFont = fontSearchFolders.SelectMany(FontFilesInFolder).FirstOrDefault(f => f.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase));
 
-                return anyFont is null ? null : SizeOrDefaultNotEmbedded("Fallback", 0, anyFont, bold, italic);
+                return anyFont is null ? null : RegisterFace("Fallback", 0, anyFont, bold, italic);
             }
         }
 
@@ -230,7 +230,7 @@ namespace MagicPdfMerge.Core
             lock (searchLock)
             {
                 // Font bytes are read from disk once per face for the life of this resolver.
-                if (_sharedTypefaceLookup.TryGetValue(faceName, out byte[]? cached))
+                if (_fontBytes.TryGetValue(faceName, out byte[]? cached))
                     return cached;
 
                 // Only faces handed out by ResolveTypeface have a path; any other name returns
@@ -239,7 +239,7 @@ namespace MagicPdfMerge.Core
                     return null;
 
                 byte[] data = File.ReadAllBytes(path);
-                _sharedTypefaceLookup[faceName] = data;
+                _fontBytes[faceName] = data;
 
                 return data;
             }
@@ -247,7 +247,7 @@ namespace MagicPdfMerge.Core
 
         /// <summary>Registers the font file under a face name built from the
         /// family and style, and returns the resolver info for that face.</summary>
-        private FontResolverInfo SizeOrDefaultNotEmbedded(string family, int style, string path, bool simulateBold, bool simulateItalic)
+        private FontResolverInfo RegisterFace(string family, int style, string path, bool simulateBold, bool simulateItalic)
         {
             // Example: Arial bold resolves to the face name "Arial|1".
             string key = $"{family}|{style}";
@@ -287,7 +287,7 @@ namespace MagicPdfMerge.Core
         }
 
         // Family → file names per style (regular, bold, italic, bold italic).
-        private static readonly Dictionary<string, string[][]> SharedTypefaceLookup = new(StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, string[][]> FamilyFiles = new(StringComparer.OrdinalIgnoreCase)
         {
             ["Arial"] = new []
             {
