@@ -41,7 +41,7 @@ public sealed record PdfFacts(int Pages, int Bookmarks, int FormFields, int Atta
         var catalog = doc.Internals.Catalog;
         var outlines = catalog.Elements.GetDictionary("/Outlines");
         // If there is no /AcroForm or no /Fields, the value is null and the count is 0.
-        var fields = (catalog.Elements.GetDictionary("/AcroForm"))?.Elements.GetArray("/Fields");
+        var fields = catalog.Elements.GetDictionary("/AcroForm")?.Elements.GetArray("/Fields");
 
         return new PdfFacts(doc.PageCount, CountOutline(outlines), CountFields(fields), attachments, signatures);
     }

@@ -68,11 +68,11 @@ public class DoneScreen : SessionComponent
         __builder.CloseElement();
         __builder.AddMarkupContent(14, "\n        ");
         __builder.OpenElement(15, "p");
-        __builder.AddContent(16, L.F("done.lead", new object[] { L.Count("n.files", saved.Count) }));
+        __builder.AddContent(16, L.F("done.lead", L.Count("n.files", saved.Count)));
         __builder.AddContent(17, " ");
         // The not-all note appears only when something failed; otherwise an empty string keeps the
         // sentence intact.
-        __builder.AddContent(18, failed.Count > 0 ? L.F("done.notall", new object[] { failed.Count }) : "");
+        __builder.AddContent(18, failed.Count > 0 ? L.F("done.notall", failed.Count) : "");
         __builder.AddContent(19, " ");
         __builder.AddContent(20, L["done.originals"]);
         __builder.CloseElement();
@@ -159,7 +159,7 @@ public class DoneScreen : SessionComponent
             if (saved.Count > shownRows.Count) {
                 __builder.OpenElement(68, "p");
                 __builder.AddAttribute(69, "class", "hint");
-                __builder.AddContent(70, L.F("done.more.rows", new object[] { saved.Count - shownRows.Count }));
+                __builder.AddContent(70, L.F("done.more.rows", saved.Count - shownRows.Count));
                 __builder.CloseElement();
             }
         }
@@ -225,7 +225,7 @@ public class DoneScreen : SessionComponent
             __builder.OpenElement(105, "dd");
             // Compares verifiedCount with saved.Count, e.g. 3 and 4 when one of four saved files
             // was not verified.
-            __builder.AddContent(106, L.F("card.of", new object[] { verifiedCount, saved.Count }));
+            __builder.AddContent(106, L.F("card.of", verifiedCount, saved.Count));
             __builder.CloseElement();
             __builder.CloseElement();
         }

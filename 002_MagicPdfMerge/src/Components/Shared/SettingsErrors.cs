@@ -19,7 +19,7 @@ __builder.AddAttribute(1, "class", "callout err");
 // The alert role makes screen readers announce the message when it appears.
 __builder.AddAttribute(2, "role", "alert");
 __builder.OpenComponent<Icon>(3);
-__builder.AddComponentParameter(4, "Name", (object)"alert");
+__builder.AddComponentParameter(4, "Name", "alert");
 __builder.CloseComponent();
 __builder.OpenElement(5, "span");
 __builder.AddContent(6, Session.SettingsErrors[0]);

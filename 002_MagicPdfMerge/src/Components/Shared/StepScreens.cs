@@ -63,7 +63,7 @@ public class SaveStep : SessionComponent
         builder.CloseElement();
         builder.AddMarkupContent(6, "\n        ");
         builder.OpenElement(7, "p");
-        builder.AddContent(8, L.F("save.lead", new object[] { L.Count("n.files", Session.Files.Count) }));
+        builder.AddContent(8, L.F("save.lead", L.Count("n.files", Session.Files.Count)));
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(9, "\n    ");
@@ -313,7 +313,7 @@ public class SaveStep : SessionComponent
         // "x of y" appears only when some files are not usable. Otherwise the plain count is
         // formatted in the UI culture.
         builder.AddContent(125, usable.Count < Session.Files.Count
-            ? L.F("card.of", new object[] { usable.Count, Session.Files.Count })
+            ? L.F("card.of", usable.Count, Session.Files.Count)
             : usable.Count.ToString(L.Culture));
         builder.CloseElement();
         builder.CloseElement();
@@ -345,7 +345,7 @@ public class SaveStep : SessionComponent
             builder.AddContent(139, L["checks.look"]);
             builder.CloseElement();
             builder.AddContent(140, " ");
-            builder.AddContent(141, L.F("card.leftout", new object[] { L.Count("n.files", locked) }));
+            builder.AddContent(141, L.F("card.leftout", L.Count("n.files", locked)));
             builder.CloseElement();
         }
 
@@ -403,8 +403,8 @@ public class SaveStep : SessionComponent
         builder.AddAttribute(175, "disabled", Session.HasBlockingProblems);
         var fileCount = L.Count("n.files", usable.Count);
         builder.AddContent(176, Session.IsMerge
-            ? L.F("save.go.merge", new object[] { fileCount })
-            : L.F("save.go.split", new object[] { fileCount }));
+            ? L.F("save.go.merge", fileCount)
+            : L.F("save.go.split", fileCount));
         builder.CloseElement();
 
         // The demo hint appears whenever the session is not activated.
@@ -449,7 +449,7 @@ public class ProgressScreen : SessionComponent
         // the done and total counts.
         builder.AddContent(8, progress is null
             ? L["run.starting"]
-            : L.F("run.done", new object[] { progress.FilesDone, progress.FileCount }));
+            : L.F("run.done", progress.FilesDone, progress.FileCount));
         builder.AddContent(9, " ");
         builder.AddContent(10, L["run.cancelhelp"]);
         builder.CloseElement();
