@@ -5,7 +5,7 @@ namespace MagicPdfMerge.Core;
 
 public sealed class SavedState
 {
-    public string CurrentProfile { get; set; } = "Default profile";
+    public string CurrentProfile { get; set; } = ProfileStore.DefaultProfile;
     public Dictionary<string, JobSettings> Profiles { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public string? Theme { get; set; }
     public string? Language { get; set; }

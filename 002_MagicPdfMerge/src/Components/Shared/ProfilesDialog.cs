@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
+using MagicPdfMerge.Core;
 
 namespace MagicPdfMerge.Components.Shared;
 
@@ -38,8 +39,8 @@ public class ProfilesDialog : SessionComponent
         // switching away from an unsaved profile would silently drop
         // what this session learned; persist first (F-30)
         Session.PersistCurrentProfile();
-        // A null select value falls back to the literal name "Default profile".
-        Session.SwitchProfile(e.Value?.ToString() ?? "Default profile");
+        // A null select value falls back to the default profile.
+        Session.SwitchProfile(e.Value?.ToString() ?? ProfileStore.DefaultProfile);
     }
 
     void Save()
